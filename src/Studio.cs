@@ -62,6 +62,7 @@ internal sealed class Studio : Form
         title.Dock = DockStyle.Fill;
         title.TextAlign = ContentAlignment.MiddleLeft;
         title.Font = new Font(Font.FontFamily, 21F, FontStyle.Bold);
+        title.UseMnemonic = false;
         layout.Controls.Add(title, 0, 0);
 
         var filters = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 2 };
