@@ -72,7 +72,7 @@ internal sealed class Host : IDisposable
 
 public class JobTests
 {
-    internal static List<T> All<T>(Control root) where T : Control
+    private static List<T> All<T>(Control root) where T : Control
     {
         var found = new List<T>();
         foreach (Control child in root.Controls)
@@ -110,9 +110,9 @@ public class JobTests
         using (var host = new Host())
         {
             var studio = host.Open();
-            All<ComboBox>(studio)[2].SelectedIndex = 2;
-            var labels = All<Label>(studio);
             var lists = All<ComboBox>(studio);
+            lists[2].SelectedIndex = 2;
+            var labels = All<Label>(studio);
             Assert.Equal("Kursoroj de Lakta Rano kaj Menta", studio.Text);
             Assert.Equal(new[] { "Kursoroj de Lakta Rano kaj Menta", "Kursora etoso", "Kursora grando", "Lingvo", "Normala elekto" },
                 labels.Take(5).Select(label => label.Text));
