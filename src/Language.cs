@@ -1,8 +1,6 @@
 using System;
-using System.Drawing;
 using System.Globalization;
 using System.Reflection;
-using System.Windows.Forms;
 
 [assembly: AssemblyVersion("1.2.0.0")]
 
@@ -41,7 +39,7 @@ internal sealed class Language {
     /// type, is kept as is.
     /// </summary>
     internal string Error(Exception error) {
-        string message = error.Message, result;
+        string message = error.Message;
         string[][] prefixes = {
             new[] { "Windows 未能重新加载指针。", "Windows could not reload the cursors.", "Vindozo ne povis reŝargi la kursorojn." },
             new[] { "Windows 未能更新指针大小。", "Windows could not resize the cursors.", "Vindozo ne povis regrandigi la kursorojn." },
@@ -57,8 +55,7 @@ internal sealed class Language {
         // The first matching prefix wins, and a message that matches none is returned unchanged.
         foreach (string[] item in prefixes) {
             if (!message.StartsWith(item[0], StringComparison.Ordinal)) continue;
-            result = item[Index] + message.Substring(item[0].Length);
-            return result;
+            return item[Index] + message.Substring(item[0].Length);
         }
         return message;
     }
