@@ -14,6 +14,6 @@ internal static class Program
         // An exception escaping construction or the message loop ends the program after this
         // message.
         try { Application.Run(new Studio(Engine.ForUser())); }
-        catch (Exception error) { MessageBox.Show(error.Message, "奶蛙与 Zalletor 指针", MessageBoxButtons.OK, MessageBoxIcon.Error); }
+        catch (Exception error) { MessageBox.Show(error.Message, Studio.ProductTitle, MessageBoxButtons.OK, MessageBoxIcon.Error); }
     }
 }
